@@ -4,8 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using Vertex.Core;
-using Vertex.Shared.Helpers;
-using Vertex.Shared.Logging;
 
 #pragma warning disable CA1416
 
