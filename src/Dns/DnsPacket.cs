@@ -183,7 +183,7 @@ public static class DnsPacket
         }
 
         // Id is big-endian on the wire; qtype/qclass are not read.
-        var tcpCheck = new Query(
+        return new Query(
             Be16(buf, dnsStart),
             qdCount,
             qName,
@@ -193,7 +193,6 @@ public static class DnsPacket
             dnsStart,
             dnsEnd,
             questionEnd);
-        return tcpCheck;
     }
 
     internal static string? ReadQName(ReadOnlySpan<byte> buf, int start, int dnsStart, int dnsEnd, out int end)
@@ -229,7 +228,7 @@ public static class DnsPacket
                 // The low six bits of the length byte and the next byte form a 14-bit offset from
                 // the start of the DNS message, so 0xC0 0x0C points 12 bytes in, just past the
                 // header.
-                var target = dnsStart + (((len & MaxLabelLength) << 8) | buf[cur + 1]);
+                var target = dnsStart + (((len & 0x3F) << 8) | buf[cur + 1]);
 
                 // A compression pointer may only refer earlier, which both keeps the walk terminating and rules out loops.
                 if (jumps >= MaxJumps || target >= cur)
