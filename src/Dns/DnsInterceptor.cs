@@ -210,7 +210,6 @@ public sealed class DnsInterceptor
         if (payload is null)
             return false;
         var key = UdpKey(port, id);
-        bool ok;
         lock (_lock)
         {
             // Returning here after CancelAll means the packet is not claimed and passes on
@@ -230,12 +229,10 @@ public sealed class DnsInterceptor
             }
             _intercepted++;
             if (isRu) _natRu++; else _nat++;
-            ok = true;
         }
         // The forward happens outside the lock so the tunnel callback cannot block other packets.
-        if (ok)
-            _forwardToTunnel(payload);
-        return ok;
+        _forwardToTunnel(payload);
+        return true;
     }
 
     /// <summary>Rewrites an outbound TCP/53 segment, maintains its conversation entry by
@@ -247,13 +244,10 @@ public sealed class DnsInterceptor
             return false;
         var port = flow.SrcPort;
 
-        // Flags may be null when the segment's flags were not read; then the segment counts as a
-        // plain data segment.
-        var rst = flow.Flags is { } f && (f & TcpRst) != 0;
-        var syn = flow.Flags is { } g && (g & TcpSyn) != 0;
-        var fin = flow.Flags is { } h && (h & TcpFin) != 0;
+        var rst = (flow.Flags & TcpRst) != 0;
+        var syn = (flow.Flags & TcpSyn) != 0;
+        var fin = (flow.Flags & TcpFin) != 0;
 
-        bool ok;
         lock (_lock)
         {
             if (_stopped)
@@ -282,11 +276,9 @@ public sealed class DnsInterceptor
             }
             _intercepted++;
             _nat++;
-            ok = true;
         }
-        if (ok)
-            _forwardToTunnel(payload);
-        return ok;
+        _forwardToTunnel(payload);
+        return true;
     }
 
     /// <summary>Rate-limit the expiry scan: at most once per PurgeInterval inserts across both tables.</summary>
