@@ -38,7 +38,7 @@ public static class RuNetsExtra
             uint nn = ((uint)nb[0] << 24) | ((uint)nb[1] << 16) | ((uint)nb[2] << 8) | nb[3];
             // C# takes a uint shift count modulo 32, so prefix 0 needs its own zero mask. Prefix
             // 20 gives 0xFFFFF000.
-            uint mask = prefix == 0 ? 0u : unchecked((uint)(0xFFFFFFFF << (32 - prefix)));
+            uint mask = prefix == 0 ? 0u : 0xFFFFFFFF << (32 - prefix);
             if ((n & mask) == (nn & mask)) return cidr;
         }
         return null;
